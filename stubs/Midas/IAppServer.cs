@@ -1,0 +1,18 @@
+// Stand-in for the interop of the Midas type library (IAppServer), which can't be had here: a
+// plain interface with the seven AS_ members as KNmPlRef writes them.
+namespace Midas
+{
+    /// <summary>
+    /// The Midas application server interface that the client program calls on KNmPlRef.
+    /// </summary>
+    public interface IAppServer
+    {
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData);
+        object AS_DataRequest(string ProviderName, object Data);
+        object AS_GetProviderNames();
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+    }
+}
