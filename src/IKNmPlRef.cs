@@ -12,8 +12,8 @@ namespace KNmPlRefBD
     {
         void Set_Appserver(string valueA, string valueB);
         /// <summary>
-        /// 0 is returned both when login communication fails and on timeout. InicializaServer
-        /// treats 1 as login failure.
+        /// 0 is returned both when login communication fails and on timeout, with data 0.
+        /// InicializaServer treats 1, or that data 0, as login failure.
         /// </summary>
         int ProgramLogin(object p_data_in,  out object p_data_out,out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);

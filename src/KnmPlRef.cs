@@ -305,8 +305,8 @@ namespace KNmPlRefBD
             catch (CommunicationException ex)
             {
                 // Communication failures and timeouts do not throw. They return 0 with the message
-                // in p_txtError and set p_data_out to 0. InicializaServer treats any result other
-                // than 1 as a successful login.
+                // in p_txtError and set p_data_out to 0. InicializaServer treats that data 0, like a
+                // result of 1, as a failed login.
                 p_data_out = 0; p_txtError = ex.Message;
                 return 0;
             }
@@ -536,23 +536,26 @@ namespace KNmPlRefBD
         /// <summary>
         /// Rebuilds the channel from the last Set_Appserver arguments, then repeats the last login.
         /// The order matters because the login has to go over the new channel. ProgramLogin
-        /// returning 1 is treated as failure and raised with the service's error text.
+        /// returning 1, or data 0 when the service could not be reached, is treated as failure and
+        /// raised with its error text.
         /// </summary>
         private void InicializaServer()
         {
             Set_Appserver(g_valueA, g_valueB);
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
                 throw new COMException(g_Txterror);
         }
 
         /// <summary>
         /// Stores both arguments for InicializaServer and replaces com with a new channel. Any
-        /// earlier channel is not closed here.
+        /// earlier channel is aborted first.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
 
             com = new ValreviaDiscovery.ServiceWrapper<KNmPlRefBD.ServiceReference.IKNmPlRefWCF>(valueA, valueB).Channel;
         }
@@ -563,7 +566,7 @@ namespace KNmPlRefBD
 
         /// <summary>
         /// A faulted channel has to be aborted, because calling Close on it throws. Any other state
-        /// is closed normally.
+        /// is closed normally, and aborted when Close fails.
         /// </summary>
         public void Dispose()
         {
@@ -578,7 +581,18 @@ namespace KNmPlRefBD
                 }
                 else
                 {
-                    channel.Close();
+                    try
+                    {
+                        channel.Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                        channel.Abort();
+                    }
+                    catch (TimeoutException)
+                    {
+                        channel.Abort();
+                    }
                 }
             }
         }

@@ -245,6 +245,9 @@ namespace Pruebas
             COMException ex = Assert.Throws<COMException>(() => cliente.BuscarFechaServidor());
             Assert.Contains(Inactividad, ex.Message);
             Assert.Equal(new object[] { new object[] { 2L } }, Sql("SELECT 2"));
+
+            servidor.Detener();
+            Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "SELECT 2" }, out _, out _));
         }
 
         [Fact]
