@@ -10,7 +10,7 @@ namespace KNmPlRefBD
     [Guid("E8C6C745-54A9-45EB-8A33-5A6F6E390A5E")]
     public interface IKNmPlRef
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string puerto);
         /// <summary>
         /// 0 is returned both when login communication fails and on timeout, with data 0.
         /// InicializaServer treats 1, or that data 0, as login failure.

@@ -26,7 +26,7 @@ namespace KNmPlRefBD
         /// </summary>
         private object g_data_in, g_data_out;
         private string g_Txterror;
-        private string g_valueA, g_valueB;
+        private string g_host, g_puerto;
         /// <summary>
         /// Sent to the client instead of the exception text on timeouts and on some communication
         /// failures.
@@ -541,7 +541,7 @@ namespace KNmPlRefBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
                 throw new COMException(g_Txterror);
         }
@@ -550,14 +550,14 @@ namespace KNmPlRefBD
         /// Stores both arguments for InicializaServer and replaces com with a new channel. Any
         /// earlier channel is aborted first.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_puerto = puerto;
             if (com != null)
                 ((IClientChannel)com).Abort();
 
-            com = new ValreviaDiscovery.ServiceWrapper<KNmPlRefBD.ServiceReference.IKNmPlRefWCF>(valueA, valueB).Channel;
+            com = new ValreviaDiscovery.ServiceWrapper<KNmPlRefBD.ServiceReference.IKNmPlRefWCF>(host, puerto).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e)
